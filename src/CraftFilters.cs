@@ -1,5 +1,6 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using System.Reflection.Emit; using System.Runtime.CompilerServices; using HarmonyLib; using SeneaLUI.Components; using UnityEngine;
 namespace SoltaTor {
+ public enum RecipeHistoryFilter { All, Uncrafted, Uneaten }
  public static class CraftFilters {
   static FieldInfo panel,width,bodyTop,rows,rowRecipe,rowItem,rowVisible,shown; static readonly List<FieldInfo> shifted=new List<FieldInfo>(); static MethodInfo layout,resize,filter;
   /// <summary>

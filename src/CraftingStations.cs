@@ -52,7 +52,7 @@ namespace SoltaTor
             }
         }
 
-        private static string Station(string key, GameObject prefab)
+        internal static string Station(string key, GameObject prefab)
         {
             // Falls back to the prefab's Piece name when the component has no name of its own.
             if (string.IsNullOrEmpty(key)) key = prefab ? prefab.GetComponent<Piece>()?.m_name : null;

@@ -12,6 +12,8 @@ using UnityEngine.UI;
 
 namespace SoltaTor
 {
+    public enum CompletionFilter { All, Incomplete, Complete }
+
     /// <summary>
     /// Modal window that replaces the game's own achievement details panel. It hides that panel
     /// through a CanvasGroup and restores it on Close. Targets load over several frames, and rows
@@ -674,7 +676,7 @@ namespace SoltaTor
             // Render.
             if (entry.ItemTooltip)
             {
-                return Inv.Tips.ForItem(entry.Info.Item, Math.Max(1, entry.Info.Item.m_quality), false, entry.Info.Item.m_variant);
+                return SeneaLUI.Inv.Tips.ForItem(entry.Info.Item, Math.Max(1, entry.Info.Item.m_quality), false, entry.Info.Item.m_variant);
             }
             return row.Tip;
         }

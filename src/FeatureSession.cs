@@ -216,8 +216,8 @@ namespace SoltaTor
             // Rows and Footer are copied into the clone's own lists, so adding hint rows leaves
             // the original's lists unchanged.
             tip.Rows.AddRange(original.Rows); tip.Footer.AddRange(original.Footer);
-            if (state.Craft != History.None) Add(tip, HintText.CraftLabel(state.Korean), HintText.CraftValue(state.Craft, state.Korean), state.Craft);
-            if (state.Food != History.None) Add(tip, HintText.FoodLabel(state.Korean), HintText.FoodValue(state.Food, state.Korean), state.Food);
+            if (state.Craft != History.Hidden) Add(tip, HintText.CraftLabel(state.Korean), HintText.CraftValue(state.Craft, state.Korean), state.Craft);
+            if (state.Food != History.Hidden) Add(tip, HintText.FoodLabel(state.Korean), HintText.FoodValue(state.Food, state.Korean), state.Food);
             entry.Version = original.Version; entry.State = state; entry.Display = tip; return tip;
         }
         private static void Add(SeneaLUI.Components.Tip tip, string label, string value, History status)
@@ -326,6 +326,8 @@ namespace SoltaTor
         public static void Reset() { views = new ConditionalWeakTable<object, Entry>(); failed = false; }
     }
 
+    public interface IMonsterBadge { bool Alive { get; } void Show(string value); void Hide(); void Dispose(); }
+
     public static class MonsterHints
     {
         private sealed class Entry { public TMPro.TMP_Text Label; public IMonsterBadge Badge; public int Seen; }
@@ -413,6 +415,8 @@ namespace SoltaTor
         /// </summary>
         public static void Reset() { Clear(); lastView = null; CreateBadge = null; generation = 0; failed = false; }
     }
+
+    public struct BadgePosition { public float X, Y; }
 
     public static class MonsterBadgeLayout
     {

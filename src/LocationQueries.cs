@@ -137,7 +137,7 @@ namespace SoltaTor {
             if (waiting != null && waiting.Key == key && waiting.Limit == limit) { waiting.Callback = callback; return; }
             if (localJob != null && localJob.Key == key && localJob.Limit == limit) { localJob.Callback = callback; return; }
             CancelLocal();
-            if (net.IsServer()) BeginLocal(names, key, origin, limit, callback, LocationQueryScope.LocalWorld);
+            if (net.IsServer()) BeginLocal(names, key, origin, limit, callback, LocationQueryScope.LocalWorldFile);
             else {
                 ZNetPeer peer = net.GetServerPeer();
                 if (peer != null && peer.IsReady() && peer.m_rpc != null && Time.unscaledTime >= serverRetryAfter) {

@@ -3,6 +3,9 @@ using UnityEngine;
 
 namespace SoltaTor;
 
+public enum LocationQueryScope { NearbyOnly, LocalWorldFile, SupportedServer }
+public enum LocationHitKind { NearbyCreature, StoredCreature }
+
 public sealed class LocationHit {
     public string Prefab;
     public Vector3 Position;

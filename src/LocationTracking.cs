@@ -269,7 +269,7 @@ namespace SoltaTor
                 {
                     // Markers whose point falls outside the visible UV rectangle are hidden rather
                     // than clamped to the edge.
-                    var marker = markers[i]; bool shown = i < count && TryProject(points[i], Map.uvRect, bounds, map.m_textureSize, map.m_pixelSize, out Vector2 pos);
+                    var marker = markers[i]; Vector2 pos = default; bool shown = i < count && TryProject(points[i], Map.uvRect, bounds, map.m_textureSize, map.m_pixelSize, out pos);
                     SetActive(marker.Root.gameObject, shown); if (shown && marker.Root.anchoredPosition != pos) marker.Root.anchoredPosition = pos;
                 }
             }
@@ -285,12 +285,12 @@ namespace SoltaTor
 
         private static TMP_FontAsset LabelFont()
         {
-            // Prefer the TalmeVik API when compatible, then Theme, then TMP_Settings.defaultFontAsset.
+            // Prefer the SeneaL API when compatible, then Theme, then TMP_Settings.defaultFontAsset.
             try
             {
-                if (TalmeVik.API.Api.Has("theme"))
+                if (SeneaL.API.Api.Has("theme"))
                 {
-                    var apiFont = TalmeVik.API.Themes.Font(TalmeVik.API.ThemeFont.Primary);
+                    var apiFont = SeneaL.API.Themes.Font(SeneaL.API.ThemeFont.Main);
                     if (apiFont != null && apiFont.material != null) return apiFont;
                 }
             }

@@ -113,6 +113,10 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 ExtensionBindings.InstallFoodBadges(h);
             }, FoodBadges.Reset, FoodBadges.Tick);
+            features.Enable("buildingbadges", "Unbuilt building badges", h =>
+            {
+                BuildingBadges.Install(h, seneaAssembly);
+            }, BuildingBadges.Reset, null);
             features.Enable("details", "Achievement detail browser", h =>
             {
                 ExtensionBindings.InstallDetails(h, seneaAssembly);
@@ -243,6 +247,10 @@ public static class ConfigStorage
         }
     }
 }
+
+public enum History { Hidden, Missing, Done }
+public enum HintLanguage { Auto, Korean, English }
+public enum PreviewQuality { Standard256, Low128 }
 
 public struct ItemHistory : IEquatable<ItemHistory>
 {

@@ -4,6 +4,7 @@ using UnityEngine.UI;
 
 namespace SoltaTor
 {
+    public enum RecipeSource { Recipe, CookingStation, Smelter, Fermenter }
     public sealed class RecipeMaterial { public ItemDrop.ItemData Item; public int Amount; }
     public sealed class RecipeCard
     {
@@ -14,7 +15,7 @@ namespace SoltaTor
         public bool AnyIngredient;
         public RecipeMaterial[] Materials;
         /// <summary>
-        /// Signature is internal and not set by the shown code.
+        /// Set by RecipeCatalog; cards with one signature say the same thing and are kept once.
         /// </summary>
         internal string Signature;
     }

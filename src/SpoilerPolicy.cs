@@ -27,11 +27,14 @@ public static class SpoilerPolicy
         foreach (var key in keys)
         {
             if (string.IsNullOrEmpty(key)) continue;
-            var player = Player.m_localPlayer;
-            if (player && (player.IsMaterialKnown(key) || player.IsRecipeKnown(key))) return false;
-            if (stats != null && (Has(stats.m_itemPickupStats, key) || Has(stats.m_itemCraftStats, key) ||
-                Has(stats.m_foodEatenStats, key) || Has(stats.m_pickableStats, key) || Has(stats.m_piecesPlacedStats, key))) return false;
+            if (Known(key, Player.m_localPlayer, stats)) return false;
         }
         return true;
+    }
+    public static bool Known(string key, Player player, PlayerProfile.PlayerStats stats)
+    {
+        if (player && (player.IsMaterialKnown(key) || player.IsRecipeKnown(key))) return true;
+        return stats != null && (Has(stats.m_itemPickupStats, key) || Has(stats.m_itemCraftStats, key) ||
+            Has(stats.m_foodEatenStats, key) || Has(stats.m_pickableStats, key) || Has(stats.m_piecesPlacedStats, key));
     }
 }
