@@ -211,9 +211,12 @@ namespace SeneaLUI.Components
         public float Height { get; private set; } = ChipH;
         public int On { get; private set; } = -1;
         readonly List<GoldButton> chips = new List<GoldButton>();
+        static readonly ConditionalWeakTable<Transform, ChipBar> bars = new ConditionalWeakTable<Transform, ChipBar>();
+        // Stand-in only: the bar whose root is root (null for none).
+        public static ChipBar Of(Transform root) => bars.TryGetValue(root, out var bar) ? bar : null;
         public ChipBar(Transform parent, string name, string[] labels, Action<int> click)
         {
-            Root = Ui.TL(parent, name, 0f, 0f, MaxWidth, ChipH);
+            Root = Ui.TL(parent, name, 0f, 0f, MaxWidth, ChipH); bars.Add(Root, this);
             for (int i = 0; i < labels.Length; i++) { int index = i; chips.Add(new GoldButton(Root, "chip" + i, Pad * 2, () => click(index), (int)ChipH, false, TextStyles.ChipText)); }
             SetLabels(labels);
         }
