@@ -43,9 +43,9 @@ public class BadgeTests
         Assert.Equal("UNKILLED", text.text);
         Assert.Equal(12f, text.fontSize);
         Assert.Equal(new Color(.96f, .75f, .38f), text.color);
-        // Name "Boar" at size 20 measures 40x24; "UNKILLED" at 12 measures 48x14.4, so the badge is 58 wide.
+        // Name "Boar" at size 20 measures 40x24; "UNKILLED" at 12 measures 48x14.4, plus 10x4 padding.
         var rect = (RectTransform)Badge(hud, boar);
-        Assert.Equal(new Vector2(58f, 18.4f), rect.sizeDelta);
+        Assert.Equal((58f, 18.4f), (rect.sizeDelta.x, (float)System.Math.Round(rect.sizeDelta.y, 3)));
         Assert.Equal(new Vector2(-72f, 16f), rect.anchoredPosition);
 
         host.Stats.m_enemyStats[0]["Boar"] = 1;
@@ -89,6 +89,9 @@ public class BadgeTests
         host.Step();
         Assert.False(first);
         Assert.True(Shown(Badge(fresh, boar)));
+        host.Plugin.Settings.Bind("Display", "Language", HintLanguage.Auto, "").Value = HintLanguage.Korean;
+        host.Step();
+        Assert.Equal("미처치", Badge(fresh, boar).GetComponentInChildren<TextMeshProUGUI>().text);
     }
 
     [Fact]

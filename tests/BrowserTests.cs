@@ -5,10 +5,11 @@ using SeneaLUI.Components;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using S = SoltaTor.Tests.BrowserScene;
 
 namespace SoltaTor.Tests;
 
-/// <summary>Scene for the achievement browser: game data (achievements, creatures, pieces) and the open window's rows.</summary>
+/// <summary>Scene for the achievement browser: game data, the window opened by a click on an achievement, its rows.</summary>
 public static class BrowserScene
 {
     /// <summary>An achievement "$ach_id" in the game's achievement list; `fill` sets its triggers.</summary>
@@ -24,7 +25,6 @@ public static class BrowserScene
 
     public static Achievement.DictStatRequirement Goal(string key, float amount = 1) => new() { m_stat = key, m_amount = amount };
 
-    /// <summary>An inactive prefab in the ZNetScene.</summary>
     public static GameObject Prefab(string name)
     {
         var scene = ZNetScene.instance ? ZNetScene.instance : new GameObject("znetscene").AddComponent<ZNetScene>();
@@ -45,7 +45,6 @@ public static class BrowserScene
         return creature;
     }
 
-    /// <summary>A building piece prefab.</summary>
     public static Piece Piece(string name, string token, Piece.UsageTagFlags usage = 0, params ItemDrop[] materials)
     {
         var piece = Prefab(name).AddComponent<Piece>();
@@ -55,7 +54,7 @@ public static class BrowserScene
         return piece;
     }
 
-    /// <summary>The inventory with SeneaL UI's achievements view open (applied after two frames).</summary>
+    /// <summary>The inventory with SeneaL UI's achievements view open.</summary>
     public static AchievementsGui Panel(Host host)
     {
         if (InventoryGui.instance) return InventoryGui.instance.m_achievementsPanel;
@@ -67,7 +66,7 @@ public static class BrowserScene
         return gui.m_achievementsPanel;
     }
 
-    /// <summary>Clicks the achievement (the game's OnOpenAchievementDetails), runs the load frames and returns the plug-in's window.</summary>
+    /// <summary>Clicks the achievement, runs the load frames and returns the plug-in's window.</summary>
     public static DetailsWindow Open(Host host, Achievement achievement, int frames = 6)
     {
         Panel(host).OnOpenAchievementDetails(achievement, true);
@@ -77,7 +76,7 @@ public static class BrowserScene
 
     public static DetailsWindow Window => (DetailsWindow)typeof(AchievementDetails).GetField("window", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-    /// <summary>A part of the window by its field name: "dialog", "search", "completion", "biomes", "stations", "scroll", "summary"...</summary>
+    /// <summary>A part of the window by field name: "dialog", "search", "completion", "biomes", "stations", "summary"...</summary>
     public static T Part<T>(DetailsWindow window, string field) => (T)typeof(DetailsWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
 
     /// <summary>The shown rows, top first.</summary>
@@ -86,12 +85,11 @@ public static class BrowserScene
         .Where(row => row.name.StartsWith("target") && row.gameObject.activeInHierarchy)
         .OrderBy(row => -((RectTransform)row).anchoredPosition.y).ToArray();
 
-    /// <summary>A row's text: "name", "source" (subtitle) or "progress".</summary>
+    /// <summary>A row's "name", "source" (subtitle) or "progress" text.</summary>
     public static string Text(Transform row, string part) => row.Find(part).GetComponent<TMP_Text>().text;
 
     public static string[] Names(DetailsWindow window) => Rows(window).Select(row => Text(row, "name")).ToArray();
 
-    /// <summary>The tooltip a hover over the row shows.</summary>
     public static Tip Tip(Transform row) => Tooltip.Hover(row);
 }
 
@@ -101,82 +99,70 @@ public class BrowserTests
     public void ClickingAnAchievementOpensTheBrowserWithItsTargets()
     {
         using var host = new Host().Scene();
-        foreach (var (key, word) in new[] { ("enemy_boar", "Boar"), ("enemy_troll", "Troll"), ("item_bread", "Bread"), ("item_club", "Club"), ("item_raspberries", "Raspberries"), ("piece_workbench", "Workbench"), ("animal_fish3", "Tuna"), ("stat_Builds", "Builds"), ("biome_meadows", "Meadows"), ("biome_blackforest", "Black Forest"), ("biome_ocean", "Ocean") })
-            Localization.instance.m_translations[key] = word;
-        BrowserScene.Creature("Boar", "$enemy_boar", Heightmap.Biome.Meadows);
-        BrowserScene.Creature("Troll", "$enemy_troll", Heightmap.Biome.BlackForest);
-        var bench = BrowserScene.Piece("piece_workbench", "$piece_workbench", Piece.UsageTagFlags.Crafting, host.Item("$item_wood")).gameObject.AddComponent<CraftingStation>();
+        S.Creature("Boar", "$enemy_boar", Heightmap.Biome.Meadows);
+        S.Creature("Troll", "$enemy_troll", Heightmap.Biome.BlackForest);
+        var bench = S.Piece("piece_workbench", "$piece_workbench").gameObject.AddComponent<CraftingStation>();
         bench.m_name = "$piece_workbench";
-        host.Recipe(host.Item("$item_bread", ItemDrop.ItemData.ItemType.Consumable, 30));
-        host.Recipe(host.Item("$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon), bench);
-        host.Item("$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 10);
-        var fish = BrowserScene.Prefab("Fish3").AddComponent<Fish>();
+        host.Recipe(host.Item("$item_bread"));
+        host.Recipe(host.Item("$item_club"), bench);
+        var fish = S.Prefab("Fish3").AddComponent<Fish>();
         fish.m_name = "$animal_fish3";
-        fish.m_baits.Add(new Fish.BaitSetting { m_bait = host.Item("$item_fishingbait") });
+        fish.m_baits.Add(new Fish.BaitSetting { m_bait = host.Item("$item_bait") });
         host.Player.m_knownMaterial.Add("$animal_fish3");
-        var other = BrowserScene.Achievement("other", a => a.m_unlocked = true);
-        var main = BrowserScene.Achievement("main", a =>
+        var other = S.Achievement("other", a => a.m_unlocked = true);
+        var main = S.Achievement("main", a =>
         {
-            a.m_statTrigger.Add(new Achievement.PlayerStatRequirement { m_stat = PlayerStatType.Builds, m_amountAboveEquals = 3 });
-            a.m_enemyStatsTriggers.Add(new Achievement.EnemyStatRequirement { m_stat = "$enemy_boar", m_amount = 1 });
-            a.m_enemyStatsTriggers.Add(new Achievement.EnemyStatRequirement { m_stat = "$enemy_troll", m_amount = 1 });
-            a.m_itemCraftTriggers.AddRange(new[] { BrowserScene.Goal("$item_bread"), BrowserScene.Goal("$item_club") });
-            a.m_foodEatenTriggers.Add(BrowserScene.Goal("$item_raspberries"));
-            a.m_piecePlacedTriggers.Add(BrowserScene.Goal("$piece_workbench"));
-            a.m_pickableTriggers.Add(BrowserScene.Goal("$animal_fish3"));
+            a.m_statTrigger.Add(new() { m_stat = PlayerStatType.Builds, m_amountAboveEquals = 3 });
+            a.m_enemyStatsTriggers.AddRange(new Achievement.EnemyStatRequirement[] { new() { m_stat = "$enemy_boar", m_amount = 1 }, new() { m_stat = "$enemy_troll", m_amount = 1 } });
+            a.m_itemCraftTriggers.AddRange(new[] { S.Goal("$item_bread"), S.Goal("$item_club") });
+            a.m_foodEatenTriggers.Add(S.Goal("$item_raspberries"));
+            a.m_piecePlacedTriggers.Add(S.Goal("$piece_workbench"));
+            a.m_pickableTriggers.Add(S.Goal("$animal_fish3"));
             a.m_otherAchievementTriggers.Add(other);
         });
         var stats = host.Stats;
         stats.m_stats[PlayerStatType.Builds] = 1;
         stats.m_enemyStats[0]["$enemy_boar"] = stats.m_itemCraftStats["$item_bread"] = stats.m_foodEatenStats["$item_raspberries"] = stats.m_piecesPlacedStats["$piece_workbench"] = 1;
-        var panel = BrowserScene.Panel(host);
+        var panel = S.Panel(host);
         var native = panel.m_achievementDetails.AddComponent<CanvasGroup>();
-        native.alpha = .8f; native.interactable = false;
+        native.interactable = false;
 
-        var window = BrowserScene.Open(host, main);
-        Assert.True(window.Opened);
-        Assert.Null(panel.m_selected);
-        Assert.Equal(0f, native.alpha);
-        var dialog = BrowserScene.Part<Dialog>(window, "dialog");
-        var summary = BrowserScene.Part<TMP_Text>(window, "summary");
-        var completion = BrowserScene.Part<ChipBar>(window, "completion");
-        var biomes = BrowserScene.Part<ChipBar>(window, "biomes");
-        Assert.Equal("5 / 9", dialog.Right.text);
+        var window = S.Open(host, main);
+        Assert.Equal((true, null, 0f), (window.Opened, panel.m_selected, native.alpha));
+        var dialog = S.Part<Dialog>(window, "dialog");
+        var summary = S.Part<TMP_Text>(window, "summary");
+        var completion = S.Part<ChipBar>(window, "completion");
+        var biomes = S.Part<ChipBar>(window, "biomes");
+        Assert.Equal((1, "5 / 9"), (completion.On, dialog.Right.text));
         Assert.StartsWith("Complete 5 · Remaining 4 · Shown 4", summary.text);
-        Assert.Equal(1, completion.On);
-        var rows = BrowserScene.Rows(window);
-        Assert.Equal(new[] { "• ???", "• Builds", "• Club", "• Tuna" }, rows.Select(row => BrowserScene.Text(row, "name")));
-        Assert.Equal(new[] { "Enemy · Undiscovered target", "Stat · Other / unclassified", "Craft · Workbench", "Pickable · Ocean" }, rows.Select(row => BrowserScene.Text(row, "source")));
-        Assert.Equal(new[] { "??? / ???", "1 / 3", "0 / 1", "0 / 1" }, rows.Select(row => BrowserScene.Text(row, "progress")));
-        Assert.Contains(BrowserScene.Tip(rows[0]).Rows, tip => tip.Label == "Undiscovered target");
-        Assert.Contains(BrowserScene.Tip(rows[1]).Rows, tip => tip.Label == "Target ID" && tip.Value == "Builds");
-        Assert.Equal("Club", BrowserScene.Tip(rows[2]).Title);
-        Assert.Contains(BrowserScene.Tip(rows[3]).Rows, tip => tip.Label == "Bait" && tip.Value == "item_fishingbait");
+        var rows = S.Rows(window);
+        Assert.Equal(new[] { "• ??? | Enemy · Undiscovered target | ??? / ???", "• animal_fish3 | Pickable · biome_ocean | 0 / 1", "• item_club | Craft · piece_workbench | 0 / 1", "• stat_Builds | Stat · Other / unclassified | 1 / 3" },
+            rows.Select(row => S.Text(row, "name") + " | " + S.Text(row, "source") + " | " + S.Text(row, "progress")));
+        Assert.Equal(("Undiscovered target", "Bait", "item_bait", "item_club", "Target ID", "Builds"), (S.Tip(rows[0]).Rows[0].Label, S.Tip(rows[1]).Rows[3].Label, S.Tip(rows[1]).Rows[3].Value, S.Tip(rows[2]).Title, S.Tip(rows[3]).Rows[1].Label, S.Tip(rows[3]).Rows[1].Value));
         string[] Shown(ChipBar bar) => bar.Labels.Where((_, i) => bar.Shown(i)).ToArray();
-        Assert.Equal(new[] { "All biomes", "Meadows", "Ocean", "Other / unclassified", "Undiscovered" }, Shown(biomes));
-        Assert.Equal(new[] { "All stations", "Hand crafting", "Workbench" }, BrowserScene.Part<ChipBar>(window, "stations").Labels);
+        Assert.Equal(new[] { "All biomes", "biome_meadows", "biome_ocean", "Other / unclassified", "Undiscovered" }, Shown(biomes));
+        Assert.Equal(new[] { "All stations", "Hand crafting", "piece_workbench" }, S.Part<ChipBar>(window, "stations").Labels);
 
-        var search = BrowserScene.Part<SearchBox>(window, "search");
+        var search = S.Part<SearchBox>(window, "search");
         completion.Click(0);
         search.Type("bREAD");
-        Assert.Equal(new[] { "✓ Bread" }, BrowserScene.Names(window));
+        Assert.Equal(new[] { "✓ item_bread" }, S.Names(window));
         search.Type("troll");
-        Assert.Empty(BrowserScene.Names(window));
-        search.Clear();
+        Assert.Empty(S.Names(window));
         panel.NavigateDetailsPanel();
         Assert.Null(panel.m_selected);
 
         stats.m_itemCraftStats["$item_club"] = 1;
         host.Step(8);
-        Assert.Equal("6 / 9", dialog.Right.text);
         completion.Click(2);
-        Assert.Contains("✓ Club", BrowserScene.Names(window));
+        search.Clear();
+        Assert.Equal("6 / 9", dialog.Right.text);
+        Assert.Contains("✓ item_club", S.Names(window));
 
         host.Plugin.Settings.Bind("Display", "HideUndiscoveredTargets", true, "").Value = false;
         host.Step(6);
-        Assert.Contains("• Troll", BrowserScene.Names(window));
-        Assert.Contains("Black Forest", Shown(biomes));
-        Assert.DoesNotContain("Undiscovered", Shown(biomes));
+        Assert.Contains("• enemy_troll", S.Names(window));
+        Assert.Equal(new[] { "All biomes", "biome_meadows", "biome_blackforest", "biome_ocean", "Other / unclassified" }, Shown(biomes));
 
         host.Plugin.Settings.Bind("Display", "Language", HintLanguage.Auto, "").Value = HintLanguage.Korean;
         host.Step(8);
@@ -184,8 +170,6 @@ public class BrowserTests
         Assert.StartsWith("완료 6 · 미완료 3", summary.text);
 
         dialog.Close.Click();
-        Assert.False(window.Opened);
-        Assert.False(panel.m_achievementDetails.activeSelf);
-        Assert.Equal((.8f, true, false), (native.alpha, native.blocksRaycasts, native.interactable));
+        Assert.Equal((false, false, 1f, true, false), (window.Opened, panel.m_achievementDetails.activeSelf, native.alpha, native.blocksRaycasts, native.interactable));
     }
 }

@@ -70,12 +70,16 @@ public class FilterBadgeTests
     }
 
     [Fact]
-    public void SwitchingFiltersOffRemovesTheBarAndItsHiding()
+    public void LanguageAndSwitchOffRelayTheBar()
     {
         using var host = new Host();
         Kitchen(host);
         var view = Open(host);
         Bar(view).Click(1);
+        host.Plugin.Settings.Bind("Display", "Language", HintLanguage.Auto, "").Value = HintLanguage.Korean;
+        host.Step();
+        Assert.Equal(new[] { "기록 전체", "미제작", "미섭취" }, Bar(view).Labels);
+        Assert.Equal("Stew,Axe", Shown(view));
         host.Plugin.Settings.Bind("Display", "RecipeHistoryFilters", true, "").Value = false;
         host.Step();
         Assert.False(Bar(view).Root.gameObject.activeInHierarchy);
@@ -160,11 +164,11 @@ public class FilterBadgeTests
     public void TranspilerRefusesFilterWithoutExactlyOneVisibleStore()
     {
         using var host = new Host();
-        var visible = new CodeInstruction(OpCodes.Stfld, AccessTools.Field(typeof(CraftView.Row), "Visible"));
+        Func<CodeInstruction> visible = () => new CodeInstruction(OpCodes.Stfld, AccessTools.Field(typeof(CraftView.Row), "Visible"));
         var other = new CodeInstruction(OpCodes.Stfld, AccessTools.Field(typeof(CraftView), "_bodyTop"));
-        Assert.Throws<NotSupportedException>(() => CraftFilters.Transpiler(new[] { other, new CodeInstruction(OpCodes.Ret) }));
-        Assert.Throws<NotSupportedException>(() => CraftFilters.Transpiler(new[] { visible, visible.Clone(), new CodeInstruction(OpCodes.Ret) }));
-        var code = CraftFilters.Transpiler(new[] { other, visible, new CodeInstruction(OpCodes.Ret) }).ToList();
+        Assert.Throws<NotSupportedException>(() => CraftFilters.Transpiler(new[] { other, new CodeInstruction(OpCodes.Ret) }).ToList());
+        Assert.Throws<NotSupportedException>(() => CraftFilters.Transpiler(new[] { visible(), visible(), new CodeInstruction(OpCodes.Ret) }).ToList());
+        var code = CraftFilters.Transpiler(new[] { other, visible(), new CodeInstruction(OpCodes.Ret) }).ToList();
         Assert.Equal(new[] { OpCodes.Stfld, OpCodes.Ldarg_0, OpCodes.Call, OpCodes.Ret }, code.Select(c => c.opcode));
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using static System.Buffers.Binary.BinaryPrimitives;
 using UnityEngine;
 using Xunit;
 
@@ -26,6 +27,112 @@ public class PortraitTests
     }
 
     static byte[] Png(int size) => new Texture2D(size, size).EncodeToPNG();
+
+    static Sprite Icon(int size) => Sprite.Create(new Texture2D(size, size), new Rect(0, 0, size, size), default);
+
+    /// <summary>The browser's achievement: kill Boar (it drops a trophy) and Neck, each once of two, and a stat goal.</summary>
+    static Achievement Scene(Host host, out Sprite trophy)
+    {
+        var item = host.Item("$item_trophy_boar", ItemDrop.ItemData.ItemType.Trophy);
+        item.m_itemData.m_shared.m_icons = new[] { trophy = Icon(64) };
+        BrowserScene.Creature("Boar", "$enemy_boar").gameObject.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = item.gameObject });
+        BrowserScene.Creature("Neck", "$enemy_neck");
+        host.Stats.m_enemyStats[0]["$enemy_boar"] = host.Stats.m_enemyStats[0]["$enemy_neck"] = host.Stats.m_stats[PlayerStatType.Builds] = 1;
+        var words = Localization.instance.m_translations;
+        (words["enemy_boar"], words["enemy_neck"], words["stat_Builds"]) = ("Boar", "Neck", "Builds");
+        return BrowserScene.Achievement("hunt", a =>
+        {
+            a.m_icon = Icon(32);
+            a.m_statTrigger.Add(new Achievement.PlayerStatRequirement { m_stat = PlayerStatType.Builds, m_amountAboveEquals = 3 });
+            a.m_enemyStatsTriggers.Add(new Achievement.EnemyStatRequirement { m_stat = "$enemy_boar", m_amount = 2 });
+            a.m_enemyStatsTriggers.Add(new Achievement.EnemyStatRequirement { m_stat = "$enemy_neck", m_amount = 2 });
+        });
+    }
+
+    /// <summary>Clicks the achievement and runs short frames until its three rows are bound; returns the rows by name.</summary>
+    static Transform[] Open(Host host, Achievement achievement)
+    {
+        BrowserScene.Panel(host).OnOpenAchievementDetails(achievement, true);
+        for (int i = 0; i < 30 && BrowserScene.Rows(BrowserScene.Window).Length < 3; i++) host.Step(1, .01f);
+        return BrowserScene.Rows(BrowserScene.Window).OrderBy(row => BrowserScene.Text(row, "name")).ToArray();
+    }
+
+    static Sprite Shown(Transform row) => row.Find("icon").GetComponentsInChildren<UnityEngine.UI.Image>().FirstOrDefault(image => image.enabled && image.sprite)?.sprite;
+
+    static string[] Files(string name = "*") => Directory.GetFiles(Path.Combine(BepInEx.Paths.CachePath, "local.soltator", "portraits-v1"),
+        name == "*" ? "*.png" : PreviewDiskCache.Hash(name)[..32] + ".png", SearchOption.AllDirectories).Order().ToArray();
+
+    static string Ihdr(string file) { var data = File.ReadAllBytes(file); return ReadInt32BigEndian(data.AsSpan(16)) + "x" + ReadInt32BigEndian(data.AsSpan(20)); }
+
+    [Fact]
+    public void CreatureRowsShowPortraitsRenderedOnceAndReadFromDiskNextStart()
+    {
+        var copy = Directory.CreateTempSubdirectory("h9").FullName;
+        int rendered;
+        using (var host = new Host().Scene())
+        {
+            var achievement = Scene(host, out var trophy);
+            var rows = Open(host, achievement);
+            var (boar, neck, stat) = (rows[0], rows[2], rows[1]);
+            Assert.Equal(new[] { "• Boar", "• Neck", "• Builds" }, new[] { boar, neck, stat }.Select(row => BrowserScene.Text(row, "name")));
+            Assert.Same(trophy, Shown(boar));
+            Assert.Same(achievement.m_icon, Shown(neck));
+            var start = Jotunn.Managers.RenderManager.RenderCount;
+            var portraits = new List<int>();
+            for (int i = 0; i < 12; i++)
+            {
+                host.Step(1, .05f);
+                portraits.Add(new[] { boar, neck }.Count(row => Shown(row).rect.width == 256 && Shown(row).texture.width == 256));
+            }
+            Assert.Matches("^0{2,3}1{4,5}2+$", string.Concat(portraits));
+            Assert.Same(achievement.m_icon, Shown(stat));
+            Assert.Equal(2, Jotunn.Managers.RenderManager.RenderCount - start);
+            Assert.Equal(new[] { "256x256", "256x256" }, Files().Select(Ihdr));
+            Assert.All(Files(), file => Assert.Equal("256", Path.GetFileName(Path.GetDirectoryName(file))));
+            Assert.NotEqual(File.ReadAllBytes(Files("Boar")[0]), File.ReadAllBytes(Files("Neck")[0]));
+            rendered = Jotunn.Managers.RenderManager.RenderCount;
+            foreach (var folder in Directory.GetDirectories(host.Root, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(folder.Replace(host.Root, copy));
+            foreach (var file in Directory.GetFiles(host.Root, "*", SearchOption.AllDirectories)) File.Copy(file, file.Replace(host.Root, copy));
+        }
+        // Started again over the same folder: Boar's portrait comes from its file; Neck's file, cut
+        // short, is ignored and rendered again.
+        using (var host = new Host(root: copy).Scene())
+        {
+            var files = new[] { Files("Boar").Single(), Files("Neck").Single() };
+            var boarFile = File.ReadAllBytes(files[0]);
+            File.WriteAllBytes(files[1], File.ReadAllBytes(files[1])[..100]);
+            var rows = Open(host, Scene(host, out _));
+            host.Step(12, .05f);
+            Assert.All(new[] { rows[0], rows[2] }, row => Assert.Equal(256, Shown(row).texture.width));
+            Assert.Equal(1, Jotunn.Managers.RenderManager.RenderCount - rendered);
+            Assert.Equal(boarFile, File.ReadAllBytes(files[0]));
+            Assert.Equal("256x256", Ihdr(files[1]));
+            Assert.True(new FileInfo(files[1]).Length > 100);
+        }
+    }
+
+    [Fact]
+    public void QualityChangeRendersAgainAtItsSizeAndTurningOffRestoresIcons()
+    {
+        using var host = new Host().Scene();
+        var achievement = Scene(host, out var trophy);
+        var rows = Open(host, achievement);
+        host.Step(12, .05f);
+        var boar = Files("Boar").Single();
+        var boar128 = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(boar)), "128", Path.GetFileName(boar));
+        Directory.CreateDirectory(Path.GetDirectoryName(boar128));
+        File.WriteAllBytes(boar128, File.ReadAllBytes(boar));
+        var (start, portrait) = (Jotunn.Managers.RenderManager.RenderCount, Shown(rows[0]));
+        host.Plugin.Settings.Bind("Display", "CreaturePreviewQuality", PreviewQuality.Standard256, "").Value = PreviewQuality.Low128;
+        host.Step(12, .05f);
+        Assert.Equal(new[] { 128, 128 }, new[] { rows[0], rows[2] }.Select(row => Shown(row).texture.width));
+        Assert.Equal(2, Jotunn.Managers.RenderManager.RenderCount - start);
+        Assert.False(portrait);
+        Assert.Equal(new[] { "128x128", "128x128" }, Files().Where(file => file.Contains(Path.DirectorySeparatorChar + "128" + Path.DirectorySeparatorChar)).Select(Ihdr));
+        host.Plugin.Settings.Bind("Display", "CreaturePreviewSamples", true, "").Value = false;
+        host.Step(2, .05f);
+        Assert.Equal(new[] { trophy, achievement.m_icon, achievement.m_icon }, rows.Select(Shown));
+    }
 
     [Fact]
     public void DiskCacheChecksSignatureAndSizeAndKeysPaths()

@@ -52,6 +52,7 @@ public class RecipePanelTests
         Assert.False(panel.gameObject.activeSelf);
 
         Click(rows[0]);
+        Assert.Equal("Loading recipes…", Header());
         host.Step();
         rows = BrowserScene.Rows(window);
         Assert.True(panel.gameObject.activeInHierarchy);
@@ -76,6 +77,60 @@ public class RecipePanelTests
         host.Step();
         Assert.False(panel.gameObject.activeSelf);
         Assert.Equal(below, Top(BrowserScene.Rows(window)[1]));
+    }
+
+    [Fact]
+    public void TheCatalogBuildsOnceAskedFindsTheItemByAnyOfItsKeysAndKeepsRepeatedCardsOnce()
+    {
+        using var host = new Host();
+        var (sword, wood) = Forge(host);
+        host.Recipe(sword).m_resources = Needs((wood, 3));
+        host.Recipe(sword).m_resources = Needs((wood, 3));
+        host.Recipe(sword).m_amount = 2;
+        host.Recipe(sword).m_enabled = false;
+        BrowserEntry Entry(string key, string info = null, ItemDrop.ItemData item = null, TargetKind kind = TargetKind.Craft) =>
+            new(new AchievementTarget { Kind = kind, Key = key }, new TargetInfo { Key = info, Name = key, Item = item }, 0);
+        var catalog = new RecipeCatalog();
+        catalog.Tick();
+        Assert.False(catalog.Ready);
+        Assert.Empty(catalog.For(Entry("$item_sword")));
+        int revision = catalog.Revision;
+        catalog.Tick();
+        Assert.True(catalog.Ready);
+        Assert.NotEqual(revision, catalog.Revision);
+        var cards = catalog.For(Entry("$item_sword"));
+        Assert.Equal(new[] { "Recipe $piece_workbench 1 1 False $item_wood×4", "Recipe $piece_forge 2 1 True $item_iron×2,$item_wood×1",
+            "Recipe @hands 1 1 False $item_wood×3", "Recipe @hands 1 2 False ", "Smelter $piece_smelter 0 1 False $item_scrap×1" },
+            cards.Select(c => $"{c.Source} {c.Station} {c.StationLevel} {c.OutputAmount} {c.AnyIngredient} " + string.Join(",", c.Materials.Select(m => m.Item.m_shared.m_name + "×" + m.Amount))));
+        // By the prefab name, the info's key and the item's shared name.
+        Assert.All(new[] { Entry("item_sword"), Entry("$none", "$item_sword"), Entry("$none", null, sword.m_itemData) }, entry => Assert.Same(cards, catalog.For(entry)));
+        Assert.Empty(catalog.For(Entry("$item_tankard")));
+        Assert.Equal(new[] { true, false, false }, new[] { Entry("$item_tankard"), Entry("$item_secret"), Entry("$item_sword", kind: TargetKind.Food) }.Select(RecipeCatalog.Supports));
+        catalog.Reset();
+        Assert.Equal((false, revision + 2), (catalog.Ready, catalog.Revision));
+        Assert.Empty(catalog.For(Entry("$item_sword")));
+    }
+
+    [Fact]
+    public void ThePanelShowsArrowsOnlyForMoreThanOneCardAndFollowsTheLanguage()
+    {
+        using var host = new Host();
+        var (_, wood) = Forge(host);
+        int chosen = 0;
+        var panel = new RecipePanel(new GameObject("list", typeof(RectTransform)).transform, 1070f, step => chosen += step);
+        panel.Place(0f, true);
+        GoldButton previous = Field<GoldButton>(panel, "previous"), next = Field<GoldButton>(panel, "next");
+        string Header() => Field<TextMeshProUGUI>(panel, "header").text;
+        var card = new RecipeCard { Station = CraftingStations.Hands, StationLevel = 1, OutputAmount = 2, AnyIngredient = true, Materials = new[] { new RecipeMaterial { Item = wood.m_itemData, Amount = 3 } } };
+        panel.Bind(null, new[] { card }, true, 4);
+        Assert.Equal(("Recipe 1 / 1 · Hand crafting · Makes ×2", false, true), (Header(), next.Root.gameObject.activeSelf, Field<TextMeshProUGUI>(panel, "note").gameObject.activeSelf));
+        Localization.instance.m_language = "Korean";
+        panel.Bind(null, new[] { card, card }, true, 1);
+        Assert.Equal("레시피 2 / 2 · 맨손 제작 · 결과물 ×2", Header());
+        previous.Click();
+        Assert.Equal(-1, chosen);
+        panel.Bind(null, new RecipeCard[0], false, 0);
+        Assert.Equal(("레시피 불러오는 중…", false), (Header(), previous.Root.gameObject.activeSelf));
     }
 
     [Fact]
