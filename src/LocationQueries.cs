@@ -370,7 +370,7 @@ namespace SoltaTor {
                 if (packet.GetPos() != packet.Size()) return;
                 // A successful reply clears the back-off, so the next request goes to the server
                 // again.
-                waiting = null; serverRetryAfter = now + SearchTimeout;
+                waiting = null; serverRetryAfter = 0;
                 Deliver(request.Callback, result);
             } catch { }
         }
@@ -387,7 +387,7 @@ namespace SoltaTor {
             // flight.
             ++generation; ClearWork();
             foreach (PeerBinding peer in peers) Unbind(peer);
-            peers.Clear(); net = null; manager = null; nextPeerRefresh = 0; serverRetryAfter = now + SearchTimeout; warned = false;
+            peers.Clear(); net = null; manager = null; nextPeerRefresh = 0; serverRetryAfter = 0; warned = false;
             Deliver(callback, Failed("Location query cancelled."));
         }
         public static void Shutdown() { Reset(); serverEnabled = null; warning = null; }

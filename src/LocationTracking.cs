@@ -80,7 +80,7 @@ namespace SoltaTor
                     nextProgress = Time.unscaledTime + 0.5f;
                     goal.Refresh(Progress.CurrentStats());
                     // Completion ends tracking before any further query is sent.
-                    if (goal.Complete) {}
+                    if (goal.Complete) Stop();
                     else
                     {
                         var nowLanguage = Localization.instance?.GetSelectedLanguage() + "/" + Progress.Korean;

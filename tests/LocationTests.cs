@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -55,7 +54,7 @@ public class LocationTests
     [Fact]
     public void SinglePlayerQueryAnswersNearestLiveCreaturesFromTheWorldFile()
     {
-        using var host = new Host(); host.Scene(); World();
+        using var host = new Host().Scene(); World();
         var results = new List<LocationQueryResult>();
         LocationQueries.Request(new[] { "Boar", "Boar" }, Vector3.zero, 3, results.Add);
         host.Step(10);
@@ -69,22 +68,21 @@ public class LocationTests
     [Fact]
     public void ServerAnswersAClientEndAroundItsAvatar()
     {
-        using var host = new Host(); host.Scene(); var net = World();
+        using var host = new Host().Scene(); var net = World();
         host.Plugin.Settings.Bind("Server", "EnableLocationQueries", false, "").Value = true;
         var replies = new List<(int, float[])>();
         var client = Client(host, net, replies);
         client.Invoke(Req, Packet(5));
         Assert.Equal(2, Assert.Single(replies).Item1);
-        host.Step(5);
-        Assert.Equal(2, replies.Count);
-        Assert.Equal(1, replies[1].Item1);
-        Assert.Equal(new[] { 500f, 60, 30 }, replies[1].Item2);
+        host.Step(10);
+        Assert.Equal((2, 1), (replies.Count, replies[^1].Item1));
+        Assert.Equal(new[] { 500f, 60, 30 }, replies[^1].Item2);
     }
 
     [Fact]
     public void ServerRefusesWhenOffAndIgnoresRepeatedOrMalformedRequests()
     {
-        using var host = new Host(); host.Scene(); var net = World();
+        using var host = new Host().Scene(); var net = World();
         var replies = new List<(int, float[])>();
         var client = Client(host, net, replies);
         client.Invoke(Req, Packet(1));
@@ -104,7 +102,7 @@ public class LocationTests
     [Fact]
     public void ClientTakesServerHitsAndFallsBackToANearbyScanWhenRefusedOrUnanswered()
     {
-        using var host = new Host(); host.Scene(); var net = World(server: false);
+        using var host = new Host().Scene(); var net = World(server: false);
         ZRpc server = new ZRpc(), client = new ZRpc(); ZRpc.Connect(server, client);
         net.m_peers.Add(new ZNetPeer { m_rpc = client, m_uid = 1 });
         int asked = 0, status = 1;

@@ -69,14 +69,13 @@ public class RecipePanelTests
         next.Click();
         Assert.StartsWith("Recipe 1 / 3", Header());
 
-        Click(rows[1]);
-        host.Step();
-        Assert.Equal("Tankard: no recipe found.", Header());
-        Assert.False(Field<GoldButton>(Field<RecipePanel>(window, "recipePanel"), "next").Root.gameObject.activeSelf);
-        Click(BrowserScene.Rows(window)[1]);
+        Click(rows[0]);
         host.Step();
         Assert.False(panel.gameObject.activeSelf);
         Assert.Equal(below, Top(BrowserScene.Rows(window)[1]));
+        Click(BrowserScene.Rows(window)[1]);
+        host.Step();
+        Assert.Equal(("Tankard: no recipe found.", false), (Header(), next.Root.gameObject.activeSelf));
     }
 
     [Fact]
