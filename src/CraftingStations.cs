@@ -22,6 +22,15 @@ namespace SoltaTor
             // Clears both maps first, so repeated rebuilds never keep stations from removed
             // recipes.
             Reset();
+            Walk((recipe, station) => Add(recipe.m_item, station), (source, station, from, to) => Add(to, station));
+        }
+
+        /// <summary>
+        /// Walks every enabled recipe and every conversion of the cooking stations, smelters and
+        /// fermenters among the scene's prefabs, each with its station key.
+        /// </summary>
+        internal static void Walk(System.Action<Recipe, string> recipes, System.Action<RecipeSource, string, ItemDrop, ItemDrop> conversions)
+        {
             var db = ObjectDB.instance;
             if (db && db.m_recipes != null) foreach (var recipe in db.m_recipes)
             {
@@ -29,7 +38,7 @@ namespace SoltaTor
                 // The station required at quality level 1 decides the entry; a recipe without one
                 // counts as hand crafting.
                 var station = recipe.GetRequiredStation(1);
-                Add(recipe.m_item, station ? Station(station.m_name, station.gameObject) : Hands);
+                recipes(recipe, station ? Station(station.m_name, station.gameObject) : Hands);
             }
 
             var scene = ZNetScene.instance;
@@ -40,19 +49,19 @@ namespace SoltaTor
                 var cooking = prefab.GetComponent<CookingStation>();
                 if (cooking && cooking.m_conversion != null)
                     foreach (var conversion in cooking.m_conversion)
-                        if (conversion != null) Add(conversion.m_to, Station(cooking.m_name, prefab));
+                        if (conversion != null) conversions(RecipeSource.CookingStation, Station(cooking.m_name, prefab), conversion.m_from, conversion.m_to);
                 var smelter = prefab.GetComponent<Smelter>();
                 if (smelter && smelter.m_conversion != null)
                     foreach (var conversion in smelter.m_conversion)
-                        if (conversion != null) Add(conversion.m_to, Station(smelter.m_name, prefab));
+                        if (conversion != null) conversions(RecipeSource.Smelter, Station(smelter.m_name, prefab), conversion.m_from, conversion.m_to);
                 var fermenter = prefab.GetComponent<Fermenter>();
                 if (fermenter && fermenter.m_conversion != null)
                     foreach (var conversion in fermenter.m_conversion)
-                        if (conversion != null) Add(conversion.m_to, Station(fermenter.m_name, prefab));
+                        if (conversion != null) conversions(RecipeSource.Fermenter, Station(fermenter.m_name, prefab), conversion.m_from, conversion.m_to);
             }
         }
 
-        internal static string Station(string key, GameObject prefab)
+        private static string Station(string key, GameObject prefab)
         {
             // Falls back to the prefab's Piece name when the component has no name of its own.
             if (string.IsNullOrEmpty(key)) key = prefab ? prefab.GetComponent<Piece>()?.m_name : null;

@@ -71,38 +71,14 @@ namespace SoltaTor
         {
             if (!asked || Ready) return;
             cards.Clear();
-            var db = ObjectDB.instance;
-            if (db && db.m_recipes != null) foreach (var recipe in db.m_recipes)
+            CraftingStations.Walk((recipe, station) =>
             {
-                if (!recipe || !recipe.m_enabled || !recipe.m_item) continue;
-                var station = recipe.GetRequiredStation(1);
                 var materials = recipe.m_resources?.Where(resource => resource != null && resource.m_resItem).Select(resource => new RecipeMaterial { Item = resource.m_resItem.m_itemData, Amount = resource.m_amount }).ToArray();
-                Add(recipe.m_item, new RecipeCard { Source = RecipeSource.Recipe, Station = station ? CraftingStations.Station(station.m_name, station.gameObject) : CraftingStations.Hands, StationLevel = recipe.m_minStationLevel, OutputAmount = recipe.m_amount, AnyIngredient = recipe.m_requireOnlyOneIngredient, Materials = materials ?? new RecipeMaterial[0] });
-            }
-            var scene = ZNetScene.instance;
-            if (scene && scene.m_prefabs != null) foreach (var prefab in scene.m_prefabs)
-            {
-                if (!prefab) continue;
-                var cooking = prefab.GetComponent<CookingStation>();
-                if (cooking && cooking.m_conversion != null)
-                    foreach (var conversion in cooking.m_conversion)
-                        if (conversion != null) Convert(RecipeSource.CookingStation, cooking.m_name, prefab, conversion.m_from, conversion.m_to);
-                var smelter = prefab.GetComponent<Smelter>();
-                if (smelter && smelter.m_conversion != null)
-                    foreach (var conversion in smelter.m_conversion)
-                        if (conversion != null) Convert(RecipeSource.Smelter, smelter.m_name, prefab, conversion.m_from, conversion.m_to);
-                var fermenter = prefab.GetComponent<Fermenter>();
-                if (fermenter && fermenter.m_conversion != null)
-                    foreach (var conversion in fermenter.m_conversion)
-                        if (conversion != null) Convert(RecipeSource.Fermenter, fermenter.m_name, prefab, conversion.m_from, conversion.m_to);
-            }
+                Add(recipe.m_item, new RecipeCard { Source = RecipeSource.Recipe, Station = station, StationLevel = recipe.m_minStationLevel, OutputAmount = recipe.m_amount, AnyIngredient = recipe.m_requireOnlyOneIngredient, Materials = materials ?? new RecipeMaterial[0] });
+            }, (source, station, from, to) =>
+                Add(to, new RecipeCard { Source = source, Station = station, OutputAmount = 1, Materials = from ? new[] { new RecipeMaterial { Item = from.m_itemData, Amount = 1 } } : new RecipeMaterial[0] }));
             Ready = true;
             Revision++;
-        }
-
-        void Convert(RecipeSource source, string name, GameObject prefab, ItemDrop from, ItemDrop to)
-        {
-            Add(to, new RecipeCard { Source = source, Station = CraftingStations.Station(name, prefab), OutputAmount = 1, Materials = from ? new[] { new RecipeMaterial { Item = from.m_itemData, Amount = 1 } } : new RecipeMaterial[0] });
         }
 
         void Add(ItemDrop item, RecipeCard card)
