@@ -11,6 +11,10 @@ using UnityEngine.UI;
 
 namespace SoltaTor
 {
+    /// <summary>
+    /// Draws a "!" badge on inventory slots whose item is a food the player has never eaten, and
+    /// turns itself off for the session after the first exception.
+    /// </summary>
     public static class FoodBadges
     {
         private static FieldInfo overlay;
@@ -27,6 +31,8 @@ namespace SoltaTor
 
         public static void Prepare()
         {
+            // Must run before any Set call; Set reads the overlay host through this field and
+            // would throw on null, which disables the badges.
             overlay = RuntimeStructure.Field(typeof(Slot), "_ovHost", typeof(RectTransform));
         }
 
@@ -63,6 +69,7 @@ namespace SoltaTor
                     badge.Text.fontSize = 21;
                     badge.Text.fontStyle = FontStyles.Bold;
                     badge.Text.color = AddonTheme.Warning;
+                    // Keeps the badge from catching clicks meant for the slot underneath.
                     badge.Text.raycastTarget = false;
                     badges.Add(__instance, badge);
                     live.Add(badge);
@@ -75,6 +82,10 @@ namespace SoltaTor
             catch (Exception error) { Fail(error); }
         }
 
+        /// <summary>
+        /// Keeps the badge object for reuse and only hides it; dropping the item makes later Tick
+        /// checks run on a null item.
+        /// </summary>
         public static void Clear(Slot __instance)
         {
             Badge badge;
@@ -117,6 +128,9 @@ namespace SoltaTor
             Progress.Warning("Uneaten food badges disabled: " + error.Message);
         }
 
+        /// <summary>
+        /// Destroys all badge objects and re-arms the feature after an earlier failure.
+        /// </summary>
         public static void Reset()
         {
             foreach (Badge badge in live)
