@@ -40,44 +40,44 @@ namespace SoltaTor
         readonly GoldButton stopTracking;
         readonly RecipePanel recipePanel;
         AchievementTarget recipeTarget;
-        Int32 recipeChoice;
+        int recipeChoice;
         /// <summary>
         /// The game's own details panel is kept active but made invisible and non-interactive while
         /// this window is open. Its original values are captured once and restored in Close.
         /// </summary>
         readonly CanvasGroup original;
-        Single originalAlpha;
-        Boolean originalBlocks;
-        Boolean originalInteractable;
+        float originalAlpha;
+        bool originalBlocks;
+        bool originalInteractable;
         /// <summary>
         /// Guards the capture so that reopening without a Close in between (for example after a
         /// spoiler-mode change) does not record the already hidden state (alpha 0) as the original.
         /// </summary>
-        Boolean captured;
-        Int32 biome;
-        Int32 tipSerial;
+        bool captured;
+        int biome;
+        int tipSerial;
         /// <summary>
         /// Unscaled time of the next slow refresh of language and progress. It runs every 0.75 s,
         /// so paused time still counts.
         /// </summary>
-        Single next;
+        float next;
         /// <summary>
         /// Language key as "&lt;selected language&gt;/&lt;Korean flag&gt;". Null forces a mismatch,
         /// so the next slow refresh relabels everything.
         /// </summary>
-        String lang;
+        string lang;
         Achievement selected;
         PlayerProfile profile;
         BrowserLoad loading;
         Stopwatch openClock;
-        Boolean protectedMode;
+        bool protectedMode;
         /// <summary>
         /// Dialog size. Layout math in Labels subtracts fixed margins from H, so changing it shifts
         /// the list height.
         /// </summary>
-        const Single W = 1220f;
-        const Single H = 780f;
-        const Single RowH = 62f;
+        const float W = 1220f;
+        const float H = 780f;
+        const float RowH = 62f;
 
         public bool Opened { get; private set; }
 
@@ -92,8 +92,8 @@ namespace SoltaTor
         /// Index 0 is always "", meaning all stations. Chip index i maps directly to
         /// stationKeys[i].
         /// </summary>
-        String[] stationKeys = Array.Empty<String>();
-        String station = "";
+        string[] stationKeys = Array.Empty<string>();
+        string station = "";
         readonly List<BrowserEntry> entries = new List<BrowserEntry>();
         readonly List<BrowserEntry> filtered = new List<BrowserEntry>();
         readonly List<Row> rows = new List<Row>();
@@ -103,15 +103,15 @@ namespace SoltaTor
         /// -1 never equals a real catalog revision, so the first recipe layout is always treated as
         /// stale.
         /// </summary>
-        Int32 recipeRevision = -1;
+        int recipeRevision = -1;
         CompletionFilter mode = CompletionFilter.Incomplete;
         /// <summary>
         /// First visible row index seen by the last Render. -1 forces the next Render to rebind
         /// every visible row.
         /// </summary>
-        Int32 first = -1;
-        Int32 previewRevision = -1;
-        Int32 trackingRevision = -1;
+        int first = -1;
+        int previewRevision = -1;
+        int trackingRevision = -1;
 
         public DetailsWindow(AchievementsGui owner, Transform parent)
         {
@@ -123,7 +123,7 @@ namespace SoltaTor
             // Three empty labels are placeholders. Labels() fills them, and the chip index is cast
             // straight to CompletionFilter, so the enum order must match All, Incomplete,
             // Complete.
-            completion = new ChipBar(dialog.Panel, "completion", new String[3], i =>
+            completion = new ChipBar(dialog.Panel, "completion", new string[3], i =>
             {
                 mode = (CompletionFilter)i;
                 SafeFilter(true);
@@ -134,7 +134,7 @@ namespace SoltaTor
             search.Changed += _ => SafeFilter(true);
             // One extra chip at index 0 stands for all biomes. Chip i > 0 maps to
             // TargetCatalog.Biomes[i - 1], which is a bit flag matched against entry.Region.
-            biomes = new ChipBar(dialog.Panel, "biomes", new String[TargetCatalog.Biomes.Length + 1], i =>
+            biomes = new ChipBar(dialog.Panel, "biomes", new string[TargetCatalog.Biomes.Length + 1], i =>
             {
                 biome = i == 0 ? 0 : TargetCatalog.Biomes[i - 1];
                 SafeFilter(true);
@@ -218,9 +218,9 @@ namespace SoltaTor
             station = "";
             uses.Selected = materials.Selected = baits.Selected = "";
             stationScroll.SetActive(false);
-            uses.Options(Array.Empty<String>());
-            materials.Options(Array.Empty<String>());
-            baits.Options(Array.Empty<String>());
+            uses.Options(Array.Empty<string>());
+            materials.Options(Array.Empty<string>());
+            baits.Options(Array.Empty<string>());
             completion.Root.gameObject.SetActive(false);
             biomes.Root.gameObject.SetActive(false);
             search.Clear();
@@ -294,13 +294,13 @@ namespace SoltaTor
             search.SetPlaceholder(hasCraftTargets || uses.Active || baits.Active
                 ? korean ? "이름·분류·대상 ID 검색" : "Search name, category or target ID"
                 : korean ? "이름 또는 대상 ID 검색" : "Search name or target ID");
-            List<String> labels = new List<String> { korean ? "전체 지역" : "All biomes" };
+            List<string> labels = new List<string> { korean ? "전체 지역" : "All biomes" };
             labels.AddRange(TargetCatalog.Biomes.Select(TargetCatalog.BiomeName));
             biomes.Show = new bool[labels.Count];
             biomes.Show[0] = true;
-            for (Int32 index = 0; index < TargetCatalog.Biomes.Length; index++)
+            for (int index = 0; index < TargetCatalog.Biomes.Length; index++)
             {
-                Int32 flag = TargetCatalog.Biomes[index];
+                int flag = TargetCatalog.Biomes[index];
                 // A biome chip is shown only if at least one entry lies in that biome. The
                 // all-biomes chip is always shown.
                 biomes.Show[index + 1] = entries.Any(entry => (entry.Region & flag) != 0);
@@ -309,16 +309,16 @@ namespace SoltaTor
             biomes.Root.anchoredPosition = new Vector2(28f, -181f);
             // Y of the first strip below the wrapped biome bar. The bar's height grows when its
             // chips wrap onto more lines.
-            Single top = 181f + biomes.Height + 37f;
-            Int32 strips = (hasCraftTargets ? 1 : 0) + (uses.Active ? 1 : 0) + (materials.Active ? 1 : 0) + (baits.Active ? 1 : 0);
+            float top = 181f + biomes.Height + 37f;
+            int strips = (hasCraftTargets ? 1 : 0) + (uses.Active ? 1 : 0) + (materials.Active ? 1 : 0) + (baits.Active ? 1 : 0);
             // Each strip gets an equal share of the room above y = 503, minus a 12 px gap each,
             // clamped to 28..64 px. Example: top = 250 with 2 strips gives (503 - 250 - 24) / 2 =
             // 114.5, which is clamped to 64.
-            Single limit = strips == 0 ? 64f : Math.Max(28f, Math.Min(64f, (503f - top - strips * 12) / strips));
+            float limit = strips == 0 ? 64f : Math.Max(28f, Math.Min(64f, (503f - top - strips * 12) / strips));
             if (hasCraftTargets)
             {
                 stations.SetLabels(stationKeys.Select(CraftingStations.Name).ToArray());
-                Single height = Math.Min(limit, stations.Height);
+                float height = Math.Min(limit, stations.Height);
                 // The 23 px upward offset matches the offset FilterStrip.Place uses, so all strips
                 // line up. The viewport is capped at limit, and taller chip bars scroll.
                 stationScroll.Place(28f, top - 23f, 1152f, height, 7f);
@@ -347,7 +347,7 @@ namespace SoltaTor
             }
             // Lowercased with the invariant culture. This assumes entry.Search is stored in the
             // same lowercase form.
-            String query = (search.Text ?? "").Trim().ToLowerInvariant();
+            string query = (search.Text ?? "").Trim().ToLowerInvariant();
             filtered.Clear();
             foreach (BrowserEntry entry in entries)
             {
@@ -363,15 +363,15 @@ namespace SoltaTor
             // order, since List.Sort is not stable.
             filtered.Sort((a, b) =>
             {
-                Int32 order = a.Goal.Complete.CompareTo(b.Goal.Complete);
+                int order = a.Goal.Complete.CompareTo(b.Goal.Complete);
                 if (order != 0)
                 {
                     return order;
                 }
-                order = String.Compare(a.Name, b.Name, StringComparison.CurrentCulture);
+                order = string.Compare(a.Name, b.Name, StringComparison.CurrentCulture);
                 return order == 0 ? a.Order.CompareTo(b.Order) : order;
             });
-            completion.SetOn((Int32)mode);
+            completion.SetOn((int)mode);
             // Maps the biome flag back to a chip index. The +1 skips the all-biomes chip.
             biomes.SetOn(biome == 0 ? 0 : Array.IndexOf(TargetCatalog.Biomes, biome) + 1);
             if (hasCraftTargets)
@@ -383,7 +383,7 @@ namespace SoltaTor
             baits.SetOn();
             // The counts cover all entries, not only the filtered ones. Only "Shown" reflects the
             // filters.
-            Int32 done = entries.Count(entry => entry.Goal.Complete);
+            int done = entries.Count(entry => entry.Goal.Complete);
             dialog.Right.text = done + " / " + entries.Count;
             summary.text = Progress.Korean
                 ? "완료 " + done + " · 미완료 " + (entries.Count - done) + " · 표시 " + filtered.Count + "   |   캐릭터 행동 기록 기준"
@@ -421,7 +421,7 @@ namespace SoltaTor
             }
         }
 
-        static GoldButton TrackButton(Transform parent, String name, Single x, Single y, Single width, Action click)
+        static GoldButton TrackButton(Transform parent, string name, float x, float y, float width, Action click)
         {
             TextStyle baseStyle = TextStyles.BtnDarkText;
             TextStyle style = new TextStyle(baseStyle.Font, 15f, baseStyle.Color, baseStyle.Spacing, baseStyle.Upper) { Material = baseStyle.Material };
@@ -450,7 +450,7 @@ namespace SoltaTor
             Vector3 local = button.Root.InverseTransformPoint(text.rectTransform.TransformPoint(center));
             Vector2 rectCenter = button.Root.rect.center;
             Vector2 shift = new Vector2(rectCenter.x - local.x, rectCenter.y - local.y);
-            if (Single.IsNaN(shift.x) || Single.IsInfinity(shift.x) || Single.IsNaN(shift.y) || Single.IsInfinity(shift.y))
+            if (float.IsNaN(shift.x) || float.IsInfinity(shift.x) || float.IsNaN(shift.y) || float.IsInfinity(shift.y))
             {
                 return;
             }
@@ -477,10 +477,10 @@ namespace SoltaTor
             }
             try
             {
-                Int32 index = filtered.IndexOf(row.Entry);
+                int index = filtered.IndexOf(row.Entry);
                 // Screen-relative offset of the row before the layout changes. After the layout
                 // grows or shrinks above it, the scroll is set so this distance is restored.
-                Single relative = rowLayout.Offset(index) - scroll.Offset;
+                float relative = rowLayout.Offset(index) - scroll.Offset;
                 recipeTarget = ReferenceEquals(recipeTarget, row.Entry.Goal) ? null : row.Entry.Goal;
                 recipeChoice = 0;
                 UpdateRecipeLayout();
@@ -493,7 +493,7 @@ namespace SoltaTor
             }
         }
 
-        void ChooseRecipe(Int32 direction)
+        void ChooseRecipe(int direction)
         {
             if (rowLayout.Expanded < 0)
             {
@@ -513,11 +513,11 @@ namespace SoltaTor
             Render();
         }
 
-        void SetScroll(Single offset)
+        void SetScroll(float offset)
         {
             // Content offset is clamped to [0, content height - viewport height], and never below
             // 0 when the content is shorter than the viewport.
-            Single max = Math.Max(0f, rowLayout.ContentHeight - scroll.Root.sizeDelta.y);
+            float max = Math.Max(0f, rowLayout.ContentHeight - scroll.Root.sizeDelta.y);
             scroll.Content.anchoredPosition = new Vector2(0f, Math.Max(0f, Math.Min(max, offset)));
         }
 
@@ -527,8 +527,8 @@ namespace SoltaTor
         /// </summary>
         void UpdateRecipeLayout()
         {
-            Int32 index = recipeTarget == null ? -1 : filtered.FindIndex(entry => ReferenceEquals(entry.Goal, recipeTarget));
-            Single height = 0f;
+            int index = recipeTarget == null ? -1 : filtered.FindIndex(entry => ReferenceEquals(entry.Goal, recipeTarget));
+            float height = 0f;
             if (index < 0 || !RecipeCatalog.Supports(filtered[index]))
             {
                 recipeTarget = null;
@@ -582,7 +582,7 @@ namespace SoltaTor
             if (!hasCraftTargets)
             {
                 station = "";
-                stationKeys = Array.Empty<String>();
+                stationKeys = Array.Empty<string>();
                 return;
             }
             stationKeys = new[] { "" }
@@ -599,7 +599,7 @@ namespace SoltaTor
             {
                 station = "";
             }
-            stations = new ChipBar(stationScroll.Content, "station-options", new String[stationKeys.Length], index =>
+            stations = new ChipBar(stationScroll.Content, "station-options", new string[stationKeys.Length], index =>
             {
                 station = stationKeys[index];
                 SafeFilter(true);
@@ -613,7 +613,7 @@ namespace SoltaTor
         /// Returns the pooled row for slot index, creating it on demand. Slots are filled in order
         /// from 0, so index is at most rows.Count.
         /// </summary>
-        Row At(Int32 index)
+        Row At(int index)
         {
             if (index < rows.Count)
             {
@@ -624,7 +624,7 @@ namespace SoltaTor
             Ui.Skinned(row.Root, Skin.Sliced(56, Styles.SkillRow, -1), Styles.SkillRow.Pad, true);
             // A transparent image makes the whole row hit-testable for clicks and tooltips.
             Ui.Img(row.Root, (Sprite)null, new Color(0f, 0f, 0f, 0f)).raycastTarget = true;
-            row.Icon = new Slot(row.Root, "icon", 8f, 7f, 42, 34, (String)null, true);
+            row.Icon = new Slot(row.Root, "icon", 8f, 7f, 42, 34, (string)null, true);
             row.Name = Ui.Label(row.Root, "name", TextStyles.CardName, 0f, 63f, 8f + TextStyles.CardName.Baseline(1.1f), 860f, TextAlignmentOptions.TopLeft);
             row.Name.rectTransform.sizeDelta = new Vector2(860f, 26f);
             row.Name.overflowMode = TextOverflowModes.Ellipsis;
@@ -687,7 +687,7 @@ namespace SoltaTor
         /// </summary>
         void Render()
         {
-            Int32 start = rowLayout.At(scroll.Offset);
+            int start = rowLayout.At(scroll.Offset);
             if (start == first && previewRevision == CreaturePreviews.Revision && trackingRevision == LocationTracking.Revision)
             {
                 return;
@@ -703,12 +703,12 @@ namespace SoltaTor
             CenterTrackingText(stopTracking);
             // Two rows are rendered past the last visible one, so partial rows and small scrolls
             // don't show gaps.
-            Int32 end = filtered.Count == 0 ? 0 : Math.Min(filtered.Count, rowLayout.At(scroll.Offset + scroll.Root.sizeDelta.y) + 2);
-            Int32 count = Math.Max(0, end - start);
+            int end = filtered.Count == 0 ? 0 : Math.Min(filtered.Count, rowLayout.At(scroll.Offset + scroll.Root.sizeDelta.y) + 2);
+            int count = Math.Max(0, end - start);
             // Previews requested between Begin and End are counted as visible. Previews for rows
             // not bound this pass can be released.
             CreaturePreviews.BeginVisible();
-            for (Int32 index = 0; index < count; index++)
+            for (int index = 0; index < count; index++)
             {
                 Row row = At(index);
                 BrowserEntry entry = filtered[start + index];
@@ -767,8 +767,8 @@ namespace SoltaTor
                     row.Tip.AddRow(Progress.Korean ? "대상 ID" : "Target ID", entry.Goal.Key, null);
                     if (entry.Goal.Kind == TargetKind.Build)
                     {
-                        row.Tip.AddRow(Progress.Korean ? "용도" : "Use", String.Join(" · ", BuildingFilters.Uses(entry.Building).Select(BuildingFilters.UsageName).ToArray()), null);
-                        row.Tip.AddRow(Progress.Korean ? "건설 재료" : "Building materials", String.Join(" · ", BuildingFilters.Materials(entry.Building).Select(BuildingFilters.MaterialName).ToArray()), null);
+                        row.Tip.AddRow(Progress.Korean ? "용도" : "Use", string.Join(" · ", BuildingFilters.Uses(entry.Building).Select(BuildingFilters.UsageName).ToArray()), null);
+                        row.Tip.AddRow(Progress.Korean ? "건설 재료" : "Building materials", string.Join(" · ", BuildingFilters.Materials(entry.Building).Select(BuildingFilters.MaterialName).ToArray()), null);
                     }
                     if (entry.Info.Baits != null)
                     {
@@ -786,7 +786,7 @@ namespace SoltaTor
                 }
             }
             // Pooled rows beyond the visible count are hidden but kept for reuse.
-            for (Int32 index = count; index < rows.Count; index++)
+            for (int index = count; index < rows.Count; index++)
             {
                 rows[index].Root.gameObject.SetActive(false);
             }
@@ -855,7 +855,7 @@ namespace SoltaTor
                 return;
             }
             next = Time.unscaledTime + 0.75f;
-            String language = Localization.instance.GetSelectedLanguage() + "/" + Progress.Korean;
+            string language = Localization.instance.GetSelectedLanguage() + "/" + Progress.Korean;
             bool changed = lang != language;
             if (changed)
             {
@@ -871,7 +871,7 @@ namespace SoltaTor
                 // Entries are rebuilt with Resolve so that names, subtitles and search text follow
                 // the new language. Goal and Order are kept, so progress and sort ties are
                 // unchanged.
-                for (Int32 index = 0; index < entries.Count; index++)
+                for (int index = 0; index < entries.Count; index++)
                 {
                     BrowserEntry entry = entries[index];
                     entries[index] = new BrowserEntry(entry.Goal, TargetCatalog.Resolve(entry.Goal, false), entry.Order);
@@ -886,7 +886,7 @@ namespace SoltaTor
             {
                 // Snapshots taken before Refresh, so any change in progress, completion or
                 // availability triggers a refilter.
-                Single current = entry.Goal.Current;
+                float current = entry.Goal.Current;
                 bool complete = entry.Goal.Complete;
                 bool available = entry.Goal.Available;
                 entry.Goal.Refresh(stats);
@@ -957,12 +957,12 @@ namespace SoltaTor
         sealed class FilterStrip
         {
             readonly ScrollBox scroll;
-            readonly String id;
+            readonly string id;
             readonly Action changed;
-            readonly Func<String, String> label;
+            readonly Func<string, string> label;
             ChipBar bar;
-            String[] keys = Array.Empty<String>();
-            public String Selected = "";
+            string[] keys = Array.Empty<string>();
+            public string Selected = "";
 
             public bool Active
             {
@@ -970,7 +970,7 @@ namespace SoltaTor
                 get { return bar != null && keys.Length > 1; }
             }
 
-            public FilterStrip(Transform parent, String id, Func<String, String> label, Action changed)
+            public FilterStrip(Transform parent, string id, Func<string, string> label, Action changed)
             {
                 this.id = id;
                 this.label = label;
@@ -983,7 +983,7 @@ namespace SoltaTor
             /// Replaces the chips with the distinct options sorted by label. A selection that no
             /// longer exists falls back to "".
             /// </summary>
-            public void Options(IEnumerable<String> options)
+            public void Options(IEnumerable<string> options)
             {
                 if (bar != null)
                 {
@@ -1021,14 +1021,14 @@ namespace SoltaTor
             /// Places the strip at top and returns the y for the next strip. Inactive strips take
             /// no space and return top unchanged.
             /// </summary>
-            public Single Place(Single top, Single limit)
+            public float Place(float top, float limit)
             {
                 if (!Active)
                 {
                     return top;
                 }
                 bar.SetLabels(keys.Select(label).ToArray());
-                Single height = Math.Min(limit, bar.Height);
+                float height = Math.Min(limit, bar.Height);
                 scroll.Place(28f, top - 23f, 1152f, height, 7f);
                 scroll.SetContentHeight(bar.Height);
                 return top + height + 12f;

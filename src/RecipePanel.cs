@@ -201,7 +201,7 @@ namespace SoltaTor
         Line NewLine(int index)
         {
             Line line = new Line { Root = Ui.TL(root, "material" + index, 16f, 0f, width - 32f, LineH) };
-            line.Icon = new Slot(line.Root, "icon", 0f, 2f, 42, 34, (String)null, true);
+            line.Icon = new Slot(line.Root, "icon", 0f, 2f, 42, 34, (string)null, true);
             line.Text = Label(line.Root, "name", TextStyles.CardDesc, 54f, 12f, width - 120f, 22f);
             lines.Add(line);
             return line;
