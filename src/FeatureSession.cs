@@ -314,7 +314,7 @@ namespace SoltaTor
                 ItemHistory state = Progress.Item(activeItem ?? (activeRecipe ? activeRecipe.m_item?.m_itemData : null), true);
                 // BuildDetail is re-run only when the history actually changes, not on every tick.
                 if (state.Equals(entry.State)) return; entry.State = state;
-                if ((UnityEngine.Object)activeRecipe || activeItem != null)
+                if (activeRecipe || activeItem != null)
                     build.Invoke(__instance, new object[] { activeRecipe, activeItem, quality.GetValue(__instance), variant.GetValue(__instance), multiplier.GetValue(__instance), ghost.GetValue(__instance) });
             }
             catch (Exception error) { Fail(error); }

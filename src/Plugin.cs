@@ -301,7 +301,7 @@ public static class Progress
     {
         // Stats are read only while a local player and a Game instance exist. Otherwise the caller
         // gets null, and every history becomes Hidden or not-unkilled.
-        if (!(bool)Player.m_localPlayer || !(bool)Game.instance) return null;
+        if (!Player.m_localPlayer || !Game.instance) return null;
         PlayerProfile.PlayerStats[] all = Game.instance.GetPlayerProfile()?.m_playerStats;
         if (all == null || all.Length == 0) return null;
         // Only the first stats entry of the profile is read.
@@ -348,7 +348,7 @@ public static class Progress
     public static bool Unkilled(Character character)
     {
         // Players, tamed creatures and dead creatures never get the unkilled badge.
-        if (!ShowMonsters() || !(bool)character || character.IsPlayer() || character.IsTamed() ||
+        if (!ShowMonsters() || !character || character.IsPlayer() || character.IsTamed() ||
             character.IsDead()) return false;
         System.Collections.Generic.Dictionary<string, float>[] all = CurrentStats()?.m_enemyStats;
         // Only the first enemy-stats dictionary is consulted. An empty array means no creature is
