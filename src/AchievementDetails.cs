@@ -149,7 +149,7 @@ namespace SoltaTor
         /// Display order of biome bits; entries 0-6 also match the group numbers returned by
         /// Biomes.Of in Classify, and the last three are the special buckets handled in BiomeName.
         /// </summary>
-        public static readonly int[] Biomes = { 1, 8, 2, 4, 16, 512, 32, 64, 256, 2097152, 1048576, 4194304 };
+        public static readonly int[] Biomes = { 1, 8, 2, 4, 16, 512, 32, 64, 256, BiomeSupplement.NoFixed, Other, SpoilerPolicy.UnknownRegion };
         public const int Other = 1048576;
         /// <summary>
         /// Ordinal keys; each item is indexed under both its shared name and its prefab name, and
@@ -177,9 +177,9 @@ namespace SoltaTor
 
         public static string BiomeName(int biome)
         {
-            if (biome == 4194304) return Progress.Korean ? "미확인" : "Undiscovered";
+            if (biome == SpoilerPolicy.UnknownRegion) return Progress.Korean ? "미확인" : "Undiscovered";
             if (biome == Other || biome == 0) return Progress.Korean ? "기타·분류 없음" : "Other / unclassified";
-            if (biome == 2097152) return Progress.Korean ? "소환·사육·설치" : "Summoned / bred / built";
+            if (biome == BiomeSupplement.NoFixed) return Progress.Korean ? "소환·사육·설치" : "Summoned / bred / built";
             int index = Array.IndexOf(Biomes, biome);
             string[] keys = { "meadows", "blackforest", "swamp", "mountain", "plains", "mistlands", "ashlands", "deepnorth", "ocean" };
             // The first nine Biomes entries map by position to the localization keys; other values

@@ -1,7 +1,7 @@
 using System.Collections.Generic; using BepInEx.Configuration; using SeneaL.API;
 namespace SoltaTor {
 public static class ApiSettings {
- const string Id="local.soltator";
+ const string Id=Plugin.Guid;
  /// <summary>
  /// Every Register method does nothing when the settings API is missing, so the config entries
  /// still work without a settings page.

@@ -18,7 +18,7 @@ namespace SoltaTor;
 [BepInPlugin(Guid, "Achievement Hints SeneaL UI", "1.8.0")]
 [BepInDependency(SeneaGuid, BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("seneaL.valheim.api", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(PreviewRenderer.JotunnGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string Guid = "local.soltator";
@@ -132,7 +132,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Portraits appear only inside the detail browser and need Jötunn. If the renderer
             // backend is not ready, throwing here leaves the feature off and keeps the trophy or
             // achievement icons.
-            if (features.Has("details") && Chainloader.PluginInfos.ContainsKey("com.jotunn.jotunn"))
+            if (features.Has("details") && Chainloader.PluginInfos.ContainsKey(PreviewRenderer.JotunnGuid))
                 features.Enable("portraits", "Creature portraits", h =>
                 {
                     PreviewRenderer.Configure();

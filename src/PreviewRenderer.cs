@@ -49,7 +49,7 @@ public static class PreviewRenderer {
     }
 
     private static string CacheFile(GameObject prefab, int size) {
-        return PreviewDiskCache.PathFor(Path.Combine(Paths.CachePath, "local.soltator"), stamp, prefab.name, size);
+        return PreviewDiskCache.PathFor(Path.Combine(Paths.CachePath, Plugin.Guid), stamp, prefab.name, size);
     }
 
     /// <summary>
