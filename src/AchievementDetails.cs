@@ -93,10 +93,10 @@ namespace SoltaTor
             var result = new List<AchievementTarget>();
             if (!achievement) return result;
             if (achievement.m_statTrigger != null)
-                foreach (Achievement.PlayerStatRequirement r in achievement.m_statTrigger)
-                    result.Add(new AchievementTarget { Kind = TargetKind.Stat, Key = r.m_stat.ToString(), Stat = r.m_stat, Required = r.m_amountAboveEquals, Comparison = RequirementOperator.AtLeast });
+                foreach (Achievement.PlayerStatRequirement requirement in achievement.m_statTrigger)
+                    result.Add(new AchievementTarget { Kind = TargetKind.Stat, Key = requirement.m_stat.ToString(), Stat = requirement.m_stat, Required = requirement.m_amountAboveEquals, Comparison = RequirementOperator.AtLeast });
             if (achievement.m_enemyStatsTriggers != null)
-                foreach (Achievement.EnemyStatRequirement r in achievement.m_enemyStatsTriggers) result.Add(new AchievementTarget { Kind = TargetKind.Enemy, Key = r.m_stat, Required = r.m_amount, Comparison = r.m_operator, Modifier = (int)r.m_modifier });
+                foreach (Achievement.EnemyStatRequirement requirement in achievement.m_enemyStatsTriggers) result.Add(new AchievementTarget { Kind = TargetKind.Enemy, Key = requirement.m_stat, Required = requirement.m_amount, Comparison = requirement.m_operator, Modifier = (int)requirement.m_modifier });
             Add(result, achievement.m_foodEatenTriggers, TargetKind.Food);
             Add(result, achievement.m_itemCraftTriggers, TargetKind.Craft);
             Add(result, achievement.m_itemPickupTriggers, TargetKind.Pickup);
@@ -114,7 +114,7 @@ namespace SoltaTor
         private static void Add(List<AchievementTarget> result, List<Achievement.DictStatRequirement> values, TargetKind kind)
         {
             if (values == null) return;
-            foreach (Achievement.DictStatRequirement v in values) result.Add(new AchievementTarget { Kind = kind, Key = v.m_stat, Required = v.m_amount, Comparison = v.m_operator });
+            foreach (Achievement.DictStatRequirement requirement in values) result.Add(new AchievementTarget { Kind = kind, Key = requirement.m_stat, Required = requirement.m_amount, Comparison = requirement.m_operator });
         }
 
         public static string KindName(TargetKind kind)

@@ -19,7 +19,7 @@ namespace SoltaTor {
   /// A View is created once per window. The chip callback keeps only a weak reference, so clicks
   /// after the window is collected do nothing.
   /// </summary>
-  static View Get(object owner){ return views.GetValue(owner,key=>{ View view=new View(); view.Owner=new WeakReference(key); view.Bar=new ChipBar((RectTransform)panel.GetValue(key),"achievement-history-filter",new string[3],mode=>{ object o=view.Owner.Target; if(o==null)return; try{ view.Mode=(RecipeHistoryFilter)mode; view.Bar.SetOn(mode); view.Signature=Signature(o,view.Mode); filter.Invoke(o,null); }catch(Exception e){Fail(e);} }); live.Add(view); return view; }); }
+  static View Get(object owner){ return views.GetValue(owner,key=>{ View view=new View(); view.Owner=new WeakReference(key); view.Bar=new ChipBar((RectTransform)panel.GetValue(key),"achievement-history-filter",new string[3],mode=>{ object window=view.Owner.Target; if(window==null)return; try{ view.Mode=(RecipeHistoryFilter)mode; view.Bar.SetOn(mode); view.Signature=Signature(window,view.Mode); filter.Invoke(window,null); }catch(Exception e){Fail(e);} }); live.Add(view); return view; }); }
   /// <summary>
   /// Pushing bodyTop down by the bar height plus 10 and moving each view by the same shift makes
   /// room for the bar before the native Resize runs. Any exception turns the filters off for good
@@ -31,7 +31,7 @@ namespace SoltaTor {
   /// this). Ldarg_0 pushes the window as the third argument. Any count other than one aborts the
   /// patch, so the visibility rule is never only partly changed.
   /// </summary>
-  public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions){ List<CodeInstruction> code=new List<CodeInstruction>(instructions); int n=0; for(int i=0;i<code.Count;i++) if(code[i].opcode==OpCodes.Stfld&&Equals(code[i].operand,rowVisible)){ code[i].opcode=OpCodes.Ldarg_0; code[i].operand=null; code.Insert(++i,new CodeInstruction(OpCodes.Call,AccessTools.Method(typeof(CraftFilters),"SetVisible"))); n++; } if(n!=1)throw new NotSupportedException("Expected one native recipe visibility assignment."); return code; }
+  public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions){ List<CodeInstruction> code=new List<CodeInstruction>(instructions); int stores=0; for(int i=0;i<code.Count;i++) if(code[i].opcode==OpCodes.Stfld&&Equals(code[i].operand,rowVisible)){ code[i].opcode=OpCodes.Ldarg_0; code[i].operand=null; code.Insert(++i,new CodeInstruction(OpCodes.Call,AccessTools.Method(typeof(CraftFilters),"SetVisible"))); stores++; } if(stores!=1)throw new NotSupportedException("Expected one native recipe visibility assignment."); return code; }
   /// <summary>
   /// The row's own item wins; otherwise the recipe's output item is used, or null.
   /// </summary>
@@ -60,6 +60,6 @@ namespace SoltaTor {
   /// Each window is laid out and filtered again before its bar is destroyed, so it returns to the
   /// native layout. A fresh table and a cleared flag let filters be set up again.
   /// </summary>
-  public static void Reset(){ foreach(View view in live){ object o=view.Owner.Target; if(o!=null&&view.Bar?.Root){ try{ layout?.Invoke(o,null); filter?.Invoke(o,null); }catch{} } if(view.Bar?.Root)UnityEngine.Object.Destroy(view.Bar.Root.gameObject); } live.Clear(); views=new ConditionalWeakTable<object,View>(); failed=false; }
+  public static void Reset(){ foreach(View view in live){ object window=view.Owner.Target; if(window!=null&&view.Bar?.Root){ try{ layout?.Invoke(window,null); filter?.Invoke(window,null); }catch{} } if(view.Bar?.Root)UnityEngine.Object.Destroy(view.Bar.Root.gameObject); } live.Clear(); views=new ConditionalWeakTable<object,View>(); failed=false; }
  }
 }

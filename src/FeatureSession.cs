@@ -135,7 +135,7 @@ namespace SoltaTor
                             throw new NotSupportedException("Instance method changed: " + target);
                         walk.Shape(target.DeclaringType);
                         foreach (ParameterInfo argument in target.GetParameters()) walk.Shape(argument.ParameterType);
-                        MethodInfo method2 = target as MethodInfo; if (method2 != null) walk.Shape(method2.ReturnType);
+                        MethodInfo targetMethod = target as MethodInfo; if (targetMethod != null) walk.Shape(targetMethod.ReturnType);
                         // Follow same-plugin helpers and generated closures from those helpers.
                         if (Owned(target.DeclaringType)) { walk.Methods.Enqueue(target); if (target is ConstructorInfo && target.DeclaringType.IsDefined(typeof(CompilerGeneratedAttribute), false)) walk.Root(target.DeclaringType); }
                         continue;

@@ -4,7 +4,7 @@ namespace SoltaTor {
  /// Only tracked foods with a name count, and a food counts as missing when it has no eaten entry
  /// or a count of zero or less. Missing stats or item data mean not missing.
  /// </summary>
- public static class ProgressFilters { public static bool MissingFood(ItemDrop.ItemData item,PlayerProfile.PlayerStats stats){ var s=item?.m_shared; var eaten=stats?.m_foodEatenStats; float v; return s!=null&&eaten!=null&&!string.IsNullOrEmpty(s.m_name)&&FoodEligibility.Tracks(item)&&(!eaten.TryGetValue(s.m_name,out v)||v<=0f); }
+ public static class ProgressFilters { public static bool MissingFood(ItemDrop.ItemData item,PlayerProfile.PlayerStats stats){ var shared=item?.m_shared; var eaten=stats?.m_foodEatenStats; float count; return shared!=null&&eaten!=null&&!string.IsNullOrEmpty(shared.m_name)&&FoodEligibility.Tracks(item)&&(!eaten.TryGetValue(shared.m_name,out count)||count<=0f); }
   public static bool Allows(ItemHistory state,RecipeHistoryFilter filter){ switch(filter){ case RecipeHistoryFilter.Uncrafted:return state.Craft==History.Missing; case RecipeHistoryFilter.Uneaten:return state.Food==History.Missing; default:return true; } }
   public static bool Allows(bool complete,CompletionFilter filter){ return filter==CompletionFilter.All||complete==(filter==CompletionFilter.Complete); }
  /// <summary>
