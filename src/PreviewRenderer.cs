@@ -121,11 +121,9 @@ public static class PreviewRenderer {
             texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             // The 2x2 size is a placeholder; LoadImage resizes, and a size mismatch falls through
             // to cleanup.
-            if (!Jotunn.Utils.AssetUtils.LoadImage(texture, data) || texture.width != size || texture.height != size) { }
-            else {
+            if (Jotunn.Utils.AssetUtils.LoadImage(texture, data) && texture.width == size && texture.height == size) {
                 icon = Sprite.Create(texture, new Rect(0f, 0f, size, size), new Vector2(.5f, .5f));
-                if (!Valid(icon, size)) { }
-                else {
+                if (Valid(icon, size)) {
                     texture.Apply(false, true);
                     return icon;
                 }
