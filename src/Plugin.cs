@@ -382,9 +382,9 @@ public static class Progress
             // Names from achievement craft triggers are added so that achievement targets without
             // a registered recipe still count as craftable.
             if (progress && progress.m_achievementLists != null)
-                foreach (AchievementList lists in progress.m_achievementLists)
-                    if (lists && lists.m_achievements != null)
-                        foreach (Achievement achievement in lists.m_achievements)
+                foreach (AchievementList list in progress.m_achievementLists)
+                    if (list && list.m_achievements != null)
+                        foreach (Achievement achievement in list.m_achievements)
                             if (achievement && achievement.m_itemCraftTriggers != null)
                                 foreach (Achievement.DictStatRequirement trigger in
                                     achievement.m_itemCraftTriggers)
@@ -479,10 +479,10 @@ public static class FoodEligibility
         required.Clear();
         // Without achievements the set stays empty, so only edible consumables qualify.
         if (!progress || progress.m_achievementLists == null) return;
-        foreach (AchievementList lists in progress.m_achievementLists)
+        foreach (AchievementList list in progress.m_achievementLists)
         {
-            if (!lists || lists.m_achievements == null) continue;
-            foreach (Achievement achievement in lists.m_achievements)
+            if (!list || list.m_achievements == null) continue;
+            foreach (Achievement achievement in list.m_achievements)
             {
                 if (!achievement || achievement.m_foodEatenTriggers == null) continue;
                 foreach (Achievement.DictStatRequirement trigger in achievement.m_foodEatenTriggers)
